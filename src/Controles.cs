@@ -24,7 +24,7 @@ internal class Tarjeta : Control
         this.titulo = titulo;
         this.desc = desc;
         this.etiqueta = etiqueta;
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint, true);
         Cursor = Cursors.Hand;
     }
 
@@ -88,7 +88,7 @@ internal class Barra : Control
 
     public Barra()
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint, true);
         reloj.Interval = 30;
         reloj.Tick += delegate
         {
@@ -125,7 +125,7 @@ internal class Cabecera : Control
     public Cabecera(Image icono)
     {
         this.icono = icono;
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint, true);
     }
 
     protected override void OnPaint(PaintEventArgs e)
