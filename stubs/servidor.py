@@ -10,9 +10,12 @@ contexto = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 contexto.load_cert_chain(certificado, clave)
 
 
+def descargas(repo):
+    return os.path.join(carpeta, "github.com", repo, "releases", "download")
+
+
 def ultima(repo):
-    descargas = os.path.join(carpeta, "github.com", repo, "releases", "download")
-    tags = os.listdir(descargas) if os.path.isdir(descargas) else []
+    tags = os.listdir(descargas(repo)) if os.path.isdir(descargas(repo)) else []
     return max(tags, key=lambda t: [int(n) for n in re.findall(r"\d+", t)], default=None)
 
 
@@ -40,15 +43,15 @@ class Proxy(http.server.BaseHTTPRequestHandler):
         ruta = self.path.split("?")[0]
         api = re.fullmatch(r"/repos/([^/]+/[^/]+)/releases/latest", ruta)
         atajo = re.fullmatch(r"/([^/]+/[^/]+)/releases/latest/download/([^/]+)", ruta)
-        if self.host == "api.github.com" and api and ultima(api[1]):
-            tag = ultima(api[1])
+        tag = ultima((api or atajo)[1]) if api or atajo else None
+        if self.host == "api.github.com" and api and tag:
             base = "https://github.com/%s/releases/download/%s/" % (api[1], tag)
-            ficheros = sorted(os.listdir(os.path.join(carpeta, "github.com", api[1], "releases", "download", tag)))
+            ficheros = sorted(os.listdir(os.path.join(descargas(api[1]), tag)))
             assets = [{"name": f, "browser_download_url": base + f} for f in ficheros]
             return self.responder(200, json.dumps({"tag_name": tag, "assets": assets}).encode())
-        if self.host == "github.com" and atajo and ultima(atajo[1]):
+        if self.host == "github.com" and atajo and tag:
             self.send_response(302)
-            self.send_header("Location", "https://github.com/%s/releases/download/%s/%s" % (atajo[1], ultima(atajo[1]), atajo[2]))
+            self.send_header("Location", "https://github.com/%s/releases/download/%s/%s" % (atajo[1], tag, atajo[2]))
             self.send_header("Content-Length", "0")
             return self.end_headers()
         fichero = os.path.join(carpeta, self.host, ruta.lstrip("/"))

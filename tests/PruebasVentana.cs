@@ -97,6 +97,14 @@ public class PruebasVentana : IDisposable
         return File.ReadAllText(Path.Combine(prism, Path.Combine(ruta)));
     }
 
+    // Instala sin que el servidor tenga el fichero, que luego vuelve a su sitio.
+    static void SinServir(string fichero, ThreadStart hacer)
+    {
+        File.Move(fichero, fichero + ".guardado");
+        try { hacer(); }
+        finally { File.Move(fichero + ".guardado", fichero); }
+    }
+
     string Peticiones()
     {
         return File.ReadAllText(Registro).Substring(inicioRegistro);
@@ -159,9 +167,7 @@ public class PruebasVentana : IDisposable
     public void SinZipEnLaUltimaVersionSeInstalaLaDeReserva()
     {
         string zip = Path.Combine(Descargas, "PrismLauncher", "PrismLauncher", "releases", "download", "11.2.0", "PrismLauncher-Windows-MinGW-w64-Portable-11.2.0.zip");
-        File.Move(zip, zip + ".guardado");
-        try { Instalar(0); }
-        finally { File.Move(zip + ".guardado", zip); }
+        SinServir(zip, delegate { Instalar(0); });
 
         Assert.Contains("/releases/download/11.1.1/PrismLauncher-Windows-MinGW-w64-Portable-11.1.1.zip", Peticiones());
         Assert.True(File.Exists(Path.Combine(prism, "prismlauncher.exe")));
@@ -171,9 +177,7 @@ public class PruebasVentana : IDisposable
     public void SiFallaUnaDescargaSePuedeReintentar()
     {
         string jar = Path.Combine(Descargas, "packwiz", "packwiz-installer-bootstrap", "releases", "download", "v0.0.3", "packwiz-installer-bootstrap.jar");
-        File.Move(jar, jar + ".guardado");
-        try { Instalar(1); }
-        finally { File.Move(jar + ".guardado", jar); }
+        SinServir(jar, delegate { Instalar(1); });
 
         Assert.StartsWith("No se pudo instalar:", Assert.Single(mensajes));
         Assert.NotNull(Etiqueta("Algo ha fallado."));
