@@ -272,10 +272,7 @@ internal class Ventana : Form
         s.Append("UserAskedAboutAutomaticJavaDownload=true\r\n");
         s.Append("MaxMemAlloc=" + mem + "\r\n");
         s.Append("MinMemAlloc=" + Math.Min(mem, 2048) + "\r\n");
-        s.Append("JvmArgs=-XX:+UseG1GC -XX:+ParallelRefProcEnabled -XX:MaxGCPauseMillis=200"
-               + " -XX:+UnlockExperimentalVMOptions -XX:+DisableExplicitGC -XX:G1NewSizePercent=30"
-               + " -XX:G1MaxNewSizePercent=40 -XX:G1HeapRegionSize=8M -XX:G1ReservePercent=20"
-               + " -XX:G1MixedGCCountTarget=4 -XX:InitiatingHeapOccupancyPercent=15\r\n");
+        s.Append("JvmArgs=" + ArgumentosJava + "\r\n");
         s.Append("SelectedInstance=" + carpetaInst + "\r\n");
         File.WriteAllText(cfg, s.ToString(), new UTF8Encoding(false));
     }
