@@ -40,7 +40,7 @@ internal class Ventana : Form
     public Ventana()
     {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        carpeta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Blockworld");
+        carpeta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Config.NombrePack);
         prism = Path.Combine(carpeta, "Prism");
 
         SuspendLayout();
@@ -189,8 +189,8 @@ internal class Ventana : Form
             string bootstrap = Path.Combine(carpeta, "packwiz-installer-bootstrap.jar");
             Descargar(BootstrapUrl, bootstrap, null);
 
-            if (quiereLimpio) CrearInstancia("Blockworld", "Blockworld", Config.UrlLimpio, bootstrap);
-            if (quiereExtras) CrearInstancia("Blockworld-extras", "Blockworld (con extras)", Config.UrlExtras, bootstrap);
+            if (quiereLimpio) CrearInstancia(Config.NombrePack, Config.NombrePack, Config.UrlLimpio, bootstrap);
+            if (quiereExtras) CrearInstancia(Config.NombrePack + "-extras", Config.NombrePack + " (con extras)", Config.UrlExtras, bootstrap);
 
             Estado("Creando accesos directos...", 96);
             CrearAccesos(exe);
@@ -200,7 +200,7 @@ internal class Ventana : Form
                 barra.Valor = 100;
                 elige.Text = "¡Instalado!";
                 tLimpio.Visible = tExtras.Visible = tAmbos.Visible = false;
-                string nombre = quiereLimpio ? Config.NombrePack : "Blockworld (con extras)";
+                string nombre = quiereLimpio ? Config.NombrePack : Config.NombrePack + " (con extras)";
                 pasos.Text = "1.  Pulsa «Abrir " + Config.NombrePack + "». También tienes un acceso directo en el escritorio.\n\n"
                            + "2.  Elige «" + nombre + "» y pulsa «Lanzar».\n\n"
                            + "3.  La primera vez te pedirá entrar con tu cuenta de Microsoft y bajará Java, Minecraft y los mods (unos minutos).\n\n"
